@@ -34,6 +34,9 @@ internal class Program
         // Swaps the .dll suffix for .exe so the stored path points at the app host rather than the
         // managed assembly.
         StationRuntime.CFExecutablePath = StationRuntime.CFExecutablePath.Replace(".dll", ".exe");
+        // Command-line handling runs before ConfigureServices, so anything it changes is in place
+        // before the settings files and the log are read.
+        StationRuntime.ProcessCommand(args);
         var cfLogPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // setup logging
         Log.Logger = new LoggerConfiguration()
@@ -52,11 +55,8 @@ internal class Program
         builder.Services.AddTransient<GarbageCollectorCleanup>();
         builder.Services.AddTransient<CheckHealthOfComms>();
 
-        builder.Services.AddTransient<CheckHealthOfComms>();
+        builder.Services.AddTransient<StoreBrokerStatsFile>();
         
-        // Command-line handling runs before ConfigureServices, so anything it changes is in place
-        // before the settings files are read.
-        StationRuntime.ProcessCommand(args);
         MQTTServiceStartup.ConfigureServices(builder.Services,builder.Configuration);
         
         // Prepare runs after the settings are loaded; the Assets list used for the web-socket

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace EvreNia.Assets
 {

@@ -1,4 +1,3 @@
-using Calrorel.Classes;
 using Newtonsoft.Json;
 using System.Diagnostics;
 

@@ -1,4 +1,4 @@
-using Calrorel.Classes;
+using static EvreNia.Assets.RunningAsset;
 using Newtonsoft.Json;
 using System.Diagnostics;
 
@@ -191,10 +191,13 @@ namespace EvreNia.Assets
 
             _exitedHandler = new EventHandler((sender, arg) =>
             {
-                // The exit code and exit time are read before DestroyProcess, because both are
+                // Waiting on the exited process lets the output readers reach the end first. The
+                // exit code and exit time are read before DestroyProcess, because both are
                 // unreadable once the process is disposed.
-                onProcessExit?.Invoke(process.ExitCode);
-                _storedExitTime = process.ExitTime;
+                var exited = (Process)sender;
+                exited.WaitForExit();
+                onProcessExit?.Invoke(exited.ExitCode);
+                _storedExitTime = exited.ExitTime;
                 DestroyProcess();
             });
             process.Exited += _exitedHandler;
@@ -221,6 +224,7 @@ namespace EvreNia.Assets
             process = new Process() { StartInfo = _builder.Build() };
             CommisionProcess();
             process!.StartInfo.Arguments = buildingBlocksInfo.Arguments;
+            process.EnableRaisingEvents = true;
             process.Start();
             // Asynchronous reading must start after Start and only works because the builder
             // redirects stdout and stderr.
@@ -237,14 +241,13 @@ namespace EvreNia.Assets
             }
         }
 
+        /// <summary>
+        /// The Exited handler reads the exit, disposes of the process and sets it to null, so
+        /// waiting for that also waits for the output.
+        /// </summary>
         public void WaitForExit()
         {
-            if (process != null && !process.HasExited)
-            {
-                process.WaitForExit();
-                process.Close();
-            }
-            DestroyProcess();
+            SpinWait.SpinUntil(() => process == null);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using CalrorelAPI.Content;
 using CalrorelAPI.Content.Models;
+using CalrorelAPI;
 
 namespace EvreNia.Commands
 {

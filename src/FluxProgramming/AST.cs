@@ -176,8 +176,7 @@ namespace EvreNia.FluxProgramming
         }
 
         /// <summary>
-        /// Accepts only VARIABLE, IDENTIFIER or VALUE, and throws on anything else. A STRING is not
-        /// accepted here, even though ParsePublishStatement sends STRING to this method.
+        /// Accepts only VARIABLE, IDENTIFIER, STRING or VALUE, and throws on anything else.
         /// </summary>
         public ASTNode ParseIdentifierValue()
         {
@@ -189,6 +188,7 @@ namespace EvreNia.FluxProgramming
                     var idToken = CurrentToken;
                     ConsumeToken();
                     return new IdentifierExpression { Token = idToken };
+                case TokenType.STRING:
                 case TokenType.VALUE:
                     var valueToken = CurrentToken;
                     ConsumeToken();
@@ -423,10 +423,14 @@ namespace EvreNia.FluxProgramming
                             var variableName = variableExpression.Name;
                             return $"{pair.Key} = GetTopicPayload(\"{variableName}\")";
                         }
+                        else if (pair.Value is LiteralExpression { Value.Type: TokenType.STRING })
+                        {
+                            // A STRING literal already generates with quotes.
+                            return $"{pair.Key} = {Generate(pair.Value)}";
+                        }
                         else
                         {
-                            // Non-variable values are wrapped in quotes. A STRING literal already
-                            // generates with quotes, so it ends up double-quoted in the output.
+                            // Other values are wrapped in quotes.
                             return $"{pair.Key} = \"{Generate(pair.Value)}\"";
                         }
                     });
@@ -439,8 +443,8 @@ namespace EvreNia.FluxProgramming
                         var pureVariableName = identifierExpression.Token.Value.TrimStart('$');
                         return $"GetTopicPayload(\"{pureVariableName}\")";
                     }
-                    // An identifier that is not a VARIABLE falls through and generates "".
-                    break;
+                    // Any other identifier stands for itself, as in the literal branch.
+                    return identifierExpression.Token.Value;
                 case PublishStatement publishStatement:
                     string topic = publishStatement.Topic;
                     string message = Generate(publishStatement.Message);

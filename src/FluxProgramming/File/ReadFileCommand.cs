@@ -5,10 +5,13 @@ namespace EvreNia.FluxProgramming.File
     public class ReadFileCommand : IFluxCommand
     {
         /// <summary>
-        /// Any parameter, including null or empty, is accepted and has no effect.
+        /// Any parameter, including null or empty, is accepted and has no effect; returns true and
+        /// says so in description.
         /// </summary>
-        public void Execute(string parameter)
+        public bool Execute(string parameter, out string description)
         {
+            description = "No effect.";
+            return true;
         }
     }
 }

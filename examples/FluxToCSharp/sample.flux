@@ -1,0 +1,6 @@
+IF temp ABOVE 30
+	SET fan TO 2
+ELSE IF temp ABOVE 20
+	SET fan TO 1
+ELSE
+	SET fan TO 0
