@@ -321,7 +321,7 @@ namespace EvreNia
             }
             foreach (JObject entry in ReadConfig<List<JObject>>(ConfigPathAssets) ?? new List<JObject>())
             {
-                Guid key = entry.Value<Guid>("AssetSingleKey");
+                Guid key = entry["AssetSingleKey"].ToObject<Guid>();
                 string type = entry.Value<string>("AssetType");
                 string name = entry.Value<string>("AssetName");
                 var history = entry["EventHistory"]?.ToObject<List<AssetEvent>>() ?? new List<AssetEvent>();

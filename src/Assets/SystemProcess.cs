@@ -195,10 +195,16 @@ namespace EvreNia.Assets
                 // exit code and exit time are read before DestroyProcess, because both are
                 // unreadable once the process is disposed.
                 var exited = (Process)sender;
-                exited.WaitForExit();
-                onProcessExit?.Invoke(exited.ExitCode);
-                _storedExitTime = exited.ExitTime;
-                DestroyProcess();
+                lock (this)
+                {
+                    // A Stop may have destroyed this process already.
+                    if (exited != process)
+                        return;
+                    exited.WaitForExit();
+                    onProcessExit?.Invoke(exited.ExitCode);
+                    _storedExitTime = exited.ExitTime;
+                    DestroyProcess();
+                }
             });
             process.Exited += _exitedHandler;
         }
@@ -234,10 +240,13 @@ namespace EvreNia.Assets
 
         public void Stop()
         {
-            if (process != null && !process.HasExited)
+            lock (this)
             {
-                process.Kill();
-                DestroyProcess();
+                if (process != null && !process.HasExited)
+                {
+                    process.Kill();
+                    DestroyProcess();
+                }
             }
         }
 
