@@ -59,15 +59,16 @@ namespace EvreNia.Cloud
 
                 var task = new Task<FirebaseAuthLink?>(() => { try { return Auth.SignInWithEmailAndPasswordAsync(email, password).Result; } catch { return null; } });
                 task.Start();
-                AuthLink = task.Result;
-                if (AuthLink != null)
+                var link = task.Result; // a failed sign-in keeps the session already open
+                if (link != null)
                 {
-                    var task2 = new Task<User?>(() => { try { return Auth.GetUserAsync(AuthLink.FirebaseToken).Result; } catch { return null; } });
+                    var task2 = new Task<User?>(() => { try { return Auth.GetUserAsync(link.FirebaseToken).Result; } catch { return null; } });
                     task2.Start();
                     task2.Wait();
                     userAccount = task2.Result;
                     if (userAccount != null)
                     {
+                        AuthLink = link;
                        
                         if (!isReconnect)
                         {
