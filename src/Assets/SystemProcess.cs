@@ -195,21 +195,18 @@ namespace EvreNia.Assets
                 // exit code and exit time are read before DestroyProcess, because both are
                 // unreadable once the process is disposed.
                 var exited = (Process)sender;
-                lock (this)
-                {
-                    // A Stop may have destroyed this process already.
-                    if (exited != process)
-                        return;
-                    exited.WaitForExit();
-                    onProcessExit?.Invoke(exited.ExitCode);
-                    _storedExitTime = exited.ExitTime;
-                    DestroyProcess();
-                }
+                // A Stop may have destroyed this process already.
+                if (exited != process)
+                    return;
+                exited.WaitForExit();
+                onProcessExit?.Invoke(exited.ExitCode);
+                _storedExitTime = exited.ExitTime;
+                DestroyProcess();
             });
             process.Exited += _exitedHandler;
         }
 
-        private void DecommissionProcess()
+        private void DecommissionProcess(Process process)
         {
             if (_outputDataReceivedHandler != null)
                 process.OutputDataReceived -= _outputDataReceivedHandler;
@@ -230,23 +227,22 @@ namespace EvreNia.Assets
             process = new Process() { StartInfo = _builder.Build() };
             CommisionProcess();
             process!.StartInfo.Arguments = buildingBlocksInfo.Arguments;
-            process.EnableRaisingEvents = true;
             process.Start();
             // Asynchronous reading must start after Start and only works because the builder
             // redirects stdout and stderr.
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            // Exited is raised only from here on, so its handler cannot dispose of the process
+            // before the reading has begun; a process that has already exited raises it at once.
+            process.EnableRaisingEvents = true;
         }
 
         public void Stop()
         {
-            lock (this)
+            if (process != null && !process.HasExited)
             {
-                if (process != null && !process.HasExited)
-                {
-                    process.Kill();
-                    DestroyProcess();
-                }
+                process.Kill();
+                DestroyProcess();
             }
         }
 
@@ -265,11 +261,14 @@ namespace EvreNia.Assets
         /// </summary>
         public void DestroyProcess()
         {
-            DecommissionProcess();
-            process!.Kill(true);
-            process!.Dispose();
+            // A Stop and the Exited handler can both get here: the first one takes the process.
+            var destroyed = Interlocked.Exchange(ref process, null);
+            if (destroyed == null)
+                return;
+            DecommissionProcess(destroyed);
+            destroyed.Kill(true);
+            destroyed.Dispose();
             GC.SuppressFinalize(this);
-            process = null;
         }
 
         /// <summary>

@@ -114,9 +114,9 @@ namespace EvreNia.Commands
             buildInString[^1] = user;
             // The parser binds the options to a new CLICommands instance and then calls
             // OnExecuteAsync on it by convention.
-            CommandLineApplication.ExecuteAsync<CLICommands>(buildInString);
+            CommandLineApplication.ExecuteAsync<CLICommands>(buildInString).GetAwaiter().GetResult();
         }
-        private async void OnExecuteAsync()
+        private async Task OnExecuteAsync()
         {
             Task<bool> task;
             // Order matters: help wins over everything else, then login, then list. In the final
