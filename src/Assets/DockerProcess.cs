@@ -58,6 +58,7 @@ namespace EvreNia.Assets
             _logCancellationTokenSource = new CancellationTokenSource();
             this.StreamContainerLogsAsync(_logCancellationTokenSource.Token); // Start log streaming
             await _client.Containers.StartContainerAsync(ContainerID, new ContainerStartParameters(), default(CancellationToken));
+            _statusCheckTimer.Change(0, StatusCheckInterval);
 
         }
 
@@ -84,7 +85,7 @@ namespace EvreNia.Assets
                         break;
                     case "exited":
 
-                        _statusCheckTimer.Dispose();
+                        _statusCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         int exit_code = Convert.ToInt32(lastDetailsReceivedFromDocker.State.ExitCode);
 
                         onProcessExit?.Invoke(exit_code);
