@@ -75,7 +75,17 @@ namespace EvreNia.Assets
 
             if (ContainerID != null)
             {
-                var container = await _client.Containers.InspectContainerAsync(ContainerID, default(CancellationToken));
+                ContainerInspectResponse container;
+                try
+                {
+                    container = await _client.Containers.InspectContainerAsync(ContainerID, default(CancellationToken));
+                }
+                catch (Exception ex)
+                {
+                    // An engine error must not end the station from this timer; the next tick asks again.
+                    LogError(ex.Message);
+                    return;
+                }
                 lastDetailsReceivedFromDocker = container;
                 switch (lastDetailsReceivedFromDocker.State.Status)
                 { 
