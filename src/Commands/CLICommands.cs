@@ -274,12 +274,14 @@ namespace EvreNia.Commands
                             guid = $"Failed to start the asset. Reason: " + e.Message;
                             Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, methodName, guid, "Failed to start the asset. Reason: {Reason}", e.Message);
                         }
+                        StationRuntime.SendCloudCommandResponse(guid, BaseTopic);
                     }
 
                 }
                 else if (isStop != null)
                 {
                     string feedback = StationRuntime.Assets.StopAsset(isStop);
+                    StationRuntime.SendCloudCommandResponse(feedback, BaseTopic);
                 }
                 //================================
                 //assets specific config commands
