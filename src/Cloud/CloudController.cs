@@ -420,7 +420,7 @@ namespace EvreNia.Cloud
                             var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
 
 
-                            return deploymentId.ToString();
+                            return feedback == Assets.RunningAsset.InstallFeedback.Success ? deploymentId.ToString() : "";
                         }
                         else
                         {
