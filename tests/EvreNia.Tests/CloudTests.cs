@@ -17,12 +17,12 @@ namespace EvreNia.Tests
             this.station = station;
         }
 
-        // The login is static, so the steps before and after it stay in this one test.
+        // The login is static, so the steps after it stay in this one test.
         [Fact]
         public async Task LoginListInstallSparrowAndUninstallThroughTheAccount()
         {
-            Assert.False(CloudController.ProvideSparrowInfo("{}", StationRuntime.id.ToString()));
-            Assert.StartsWith("You were kicked", await station.Command("-l"));
+            Assert.False(station.SparrowBeforeLogin);
+            Assert.StartsWith("You were kicked", station.ListBeforeLogin);
             Assert.StartsWith("Not a valid e-mail", await station.Command("-L notanemail x"));
             Assert.Equal("Login Done! 👍 Current account selected is Demo Workshop", await station.Command($"-L {User} demo-password"));
             // A wrong password afterwards must not end the open session.

@@ -47,7 +47,13 @@ namespace EvreNia.Tests
                 }
                 Thread.Sleep(100);
             }
+            // Taken before any test logs in to the cloud, since the login lasts for the whole run.
+            SparrowBeforeLogin = EvreNia.Cloud.CloudController.ProvideSparrowInfo("{}", StationRuntime.id.ToString());
+            ListBeforeLogin = Command("-l").GetAwaiter().GetResult();
         }
+
+        public bool SparrowBeforeLogin { get; }
+        public string ListBeforeLogin { get; }
 
         public static string RepoRoot
         {
