@@ -57,6 +57,7 @@ namespace EvreNia
 
         public static void Prepare()
         {
+            // Each of these folders is created when it is asked for.
             _ = LogPath + ConfigPathStats + ConfigAssetLocation;
             if (!File.Exists(ConfigPathStation))
             {
@@ -104,7 +105,16 @@ namespace EvreNia
 
         public static void SendInfoOfAssets()
         {
-            Broker?.Publish("$SYS/Calrorel/Assets", System.Text.Json.JsonSerializer.Serialize(Assets.Snapshot().OfType<IAssetInfo>().ToArray()));
+            Broker?.Publish("$SYS/Calrorel/Assets", AssetsInfoJson());
+        }
+
+        /// <summary>
+        /// The IAssetInfo view of every asset as JSON: serialised through the interface, so only
+        /// its members are written.
+        /// </summary>
+        public static string AssetsInfoJson()
+        {
+            return System.Text.Json.JsonSerializer.Serialize(Assets.Snapshot().OfType<IAssetInfo>().ToArray());
         }
 
         public static void SendMQTTState()

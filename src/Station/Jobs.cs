@@ -101,7 +101,7 @@ namespace EvreNia.Station
             {
                 Id = StationRuntime.id,
                 StationRuntime.Version,
-                Assets = System.Text.Json.JsonSerializer.Serialize(StationRuntime.Assets.Snapshot().OfType<IAssetInfo>().ToArray())
+                Assets = StationRuntime.AssetsInfoJson()
             });
             bool sent = CloudController.ProvideSparrowInfo(report, StationRuntime.id.ToString());
             await Logger.LogActionAsync(sent ? Logger.Level.Information : Logger.Level.Warning, sent ? Logger.Outcome.Success : Logger.Outcome.Fail,
