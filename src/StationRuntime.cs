@@ -85,9 +85,13 @@ namespace EvreNia
         // publishing on the station's broker
         //==============================
 
+        /// <summary>
+        /// A command given without its value leaves its reply topic unset: the reply then goes to
+        /// the command output topic.
+        /// </summary>
         public static void SendCloudCommandResponse(string text, string topic)
         {
-            Broker?.Publish(topic, text);
+            Broker?.Publish(string.IsNullOrEmpty(topic) ? MqttService.CommandOutputTopic : topic, text);
         }
 
         public static void SendTracePointData(string text, string topic)

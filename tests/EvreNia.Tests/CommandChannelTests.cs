@@ -22,6 +22,13 @@ namespace EvreNia.Tests
         }
 
         [Fact]
+        public async Task ACommandWithoutItsValueIsAnsweredAndTheStationGoesOn()
+        {
+            Assert.StartsWith("You weren't able to install", await station.Command("-I"));
+            Assert.StartsWith("Options:", await station.Command("-h"));
+        }
+
+        [Fact]
         public async Task RootManagesUsersAndTheNewUserConnects()
         {
             Assert.Equal("User bob added successfully!😊", await station.Command("-addUser bob pw1"));
