@@ -242,7 +242,8 @@ namespace EvreNia
             if (asset == null)
                 return Instances.UninstallFeedback.FailedToFindAsset;
             assetType = asset.AssetType;
-            if (asset.CurrentState == RunningAsset.StatusFeedback.Running)
+            // The power-up asset stands for the broker and is always Running: its own Uninstall decides.
+            if (asset.CurrentState == RunningAsset.StatusFeedback.Running && asset is not PowerUpAsset)
                 return Instances.UninstallFeedback.FailedBecauseItIsRunning;
             RunningAsset.UninstallFeedback result;
             try

@@ -127,6 +127,17 @@ namespace EvreNia.Tests
         }
 
         [Fact]
+        public async Task ThePowerUpAssetIsUninstalledThoughItAlwaysShowsRunning()
+        {
+            var key = Guid.NewGuid();
+            StationRuntime.InstallAsset("calrorel_ws_broker", "", "", key, "", "");
+            await station.Command("-L demo@evrenia.test demo-password");
+            Assert.StartsWith("Your calrorel_ws_broker was successfully uninstalled", await station.Command($"-U {key}"));
+            Assert.Null(StationRuntime.Assets.Find(key.ToString()));
+            Assert.DoesNotContain(StationRuntime.ReadConfig<List<JObject>>(StationRuntime.ConfigPathAssets), entry => (Guid)entry["AssetSingleKey"] == key);
+        }
+
+        [Fact]
         public async Task UninstallWithTokenRemovesTheAssetLocally()
         {
             RunningAsset asset = Install("LatheGone");
