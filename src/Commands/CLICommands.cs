@@ -167,9 +167,9 @@ namespace EvreNia.Commands
                         provideAssetInstallationResult(id, isInstall, version, false);
                     }
                 }
-                if (isInstallWithToken != null)
+                else if (isInstallWithToken != null)
                 {
-                    string version = "1_0_0";
+                    string version = "1.0.0";
                     CalrorelAPI.Content.Asset assetApi = new CalrorelAPI.Content.Asset();
                     string aPItoken = StationRuntime.ConfigAssetLocation; // token is stored in config locations
 
@@ -487,6 +487,7 @@ namespace EvreNia.Commands
             {
                 var feedback = "An error occurred while processing the AddTrace command. Exception: " + ex.Message + "💔";
                 Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "ProcessAddTrace", "An error occurred while processing the AddTrace command.", "Exception: " + ex.Message);
+                StationRuntime.SendCloudCommandResponse(feedback, BaseTopic);
             }
         }
 
