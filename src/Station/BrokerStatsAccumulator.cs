@@ -12,6 +12,9 @@ namespace EvreNia.Station
         private static long totalBytesSent = 0;
         private static long totalBytesReceived = 0;
         private static DateTime lastUpdateDate = DateTime.UtcNow.Date;
+        // Clients connect, subscribe and publish on several threads at once, so every change of
+        // the counters above, and every serialization of the dictionaries, holds this lock.
+        private static readonly object statsLock = new object();
 
 
 
@@ -22,7 +25,10 @@ namespace EvreNia.Station
         public static async Task IncrementClientConnectionAsync()
         {
 
-            totalClientsConnected++;
+            lock (statsLock)
+            {
+                totalClientsConnected++;
+            }
         }
 
 
@@ -31,11 +37,14 @@ namespace EvreNia.Station
           
 
             // A topic seen for the first time starts at 0, so its first increment records 1.
-            if (!topicSubscriptionCounts.ContainsKey(topic))
+            lock (statsLock)
             {
-                topicSubscriptionCounts[topic] = 0;
+                if (!topicSubscriptionCounts.ContainsKey(topic))
+                {
+                    topicSubscriptionCounts[topic] = 0;
+                }
+                topicSubscriptionCounts[topic]++;
             }
-            topicSubscriptionCounts[topic]++;
 
 
         }
@@ -44,11 +53,14 @@ namespace EvreNia.Station
         {
            
 
-            if (!topicPublishCounts.ContainsKey(topic))
+            lock (statsLock)
             {
-                topicPublishCounts[topic] = 0;
+                if (!topicPublishCounts.ContainsKey(topic))
+                {
+                    topicPublishCounts[topic] = 0;
+                }
+                topicPublishCounts[topic]++;
             }
-            topicPublishCounts[topic]++;
            
         }
 
@@ -58,7 +70,10 @@ namespace EvreNia.Station
         {
 
 
-            totalBytesSent += bytes;
+            lock (statsLock)
+            {
+                totalBytesSent += bytes;
+            }
 
 
         }
@@ -66,7 +81,10 @@ namespace EvreNia.Station
         public static void UpdateBytesReceived(long bytes)
         {
 
-            totalBytesReceived += bytes;
+            lock (statsLock)
+            {
+                totalBytesReceived += bytes;
+            }
 
         }
 
@@ -109,11 +127,14 @@ namespace EvreNia.Station
 
         private static void ResetStatistics()
         {
-            totalClientsConnected = 0;
-            topicSubscriptionCounts.Clear();
-            topicPublishCounts.Clear();
-            totalBytesSent = 0;
-            totalBytesReceived = 0;
+            lock (statsLock)
+            {
+                totalClientsConnected = 0;
+                topicSubscriptionCounts.Clear();
+                topicPublishCounts.Clear();
+                totalBytesSent = 0;
+                totalBytesReceived = 0;
+            }
         }
 
         /// <summary>
@@ -134,7 +155,10 @@ namespace EvreNia.Station
                 BytesReceived = totalBytesReceived
             };
 
-            return JsonConvert.SerializeObject(current, Formatting.Indented);
+            lock (statsLock)
+            {
+                return JsonConvert.SerializeObject(current, Formatting.Indented);
+            }
         }
 
         private static async Task WriteToFileAsync(DateTime date)
@@ -159,7 +183,11 @@ namespace EvreNia.Station
                 BytesReceived = totalBytesReceived
             };
 
-            string jsonData = JsonConvert.SerializeObject(current, Formatting.Indented);
+            string jsonData;
+            lock (statsLock)
+            {
+                jsonData = JsonConvert.SerializeObject(current, Formatting.Indented);
+            }
 
             if (!File.Exists(path))
             {

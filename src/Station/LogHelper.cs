@@ -102,30 +102,37 @@ namespace EvreNia.Station
 
 
         /// <summary>
-        /// Shared by every caller and by TracePointSink, which reads it on each emitted event.
+        /// Shared by every caller and by TracePointSink, which reads it on each emitted event, so
+        /// every use locks it.
         /// </summary>
         public static List<TracePoint> tracePoints = new List<TracePoint>();
 
         public static string ListTracePoints()
         {
-            if (!tracePoints.Any())
+            lock (tracePoints)
             {
-                return "No active trace points.";
-            }
+                if (!tracePoints.Any())
+                {
+                    return "No active trace points.";
+                }
 
-            var builder = new StringBuilder();
-            builder.AppendLine("Active Trace Points:");
-            foreach (var tp in tracePoints)
-            {
-                builder.AppendLine($"Topic: {tp.MqttTopic}, Level: {tp.LogLevel}, Format: {tp.Format}, Expires: {tp.ExpiryUtc}");
-            }
+                var builder = new StringBuilder();
+                builder.AppendLine("Active Trace Points:");
+                foreach (var tp in tracePoints)
+                {
+                    builder.AppendLine($"Topic: {tp.MqttTopic}, Level: {tp.LogLevel}, Format: {tp.Format}, Expires: {tp.ExpiryUtc}");
+                }
 
-            return builder.ToString();
+                return builder.ToString();
+            }
         }
 
         public static string RemoveAllTracePoints()
         {
-            tracePoints.Clear();
+            lock (tracePoints)
+            {
+                tracePoints.Clear();
+            }
             return "All trace points have been removed.";
         }
 
@@ -133,7 +140,11 @@ namespace EvreNia.Station
         {
             // Matches topics ignoring case, so one call removes every point whose topic differs
             // only in case.
-            int removed = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
+            int removed;
+            lock (tracePoints)
+            {
+                removed = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
+            }
             return removed > 0 ? $"Removed trace point(s) for topic {mqttTopic}." : $"No trace point found for topic {mqttTopic}.";
         }
 
@@ -141,16 +152,22 @@ namespace EvreNia.Station
         {
             // Replacement here compares case-sensitively, so "Debug" and "debug" can both be
             // present until one is removed with RemoveTracePoint.
-            tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
+            lock (tracePoints)
+            {
+                tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
 
-            tracePoints.Add(tracePoint);
+                tracePoints.Add(tracePoint);
+            }
         }
 
         public static void CheckAndRemoveExpiredTracePoints()
         {
             // A point stays active up to and including its ExpiryUtc instant and is removed once
             // the current UTC time passes it.
-            tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
+            lock (tracePoints)
+            {
+                tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
+            }
         }
 
 
@@ -214,9 +231,13 @@ namespace EvreNia.Station
             // Pruning runs before forwarding, so an expired point never receives an event even if
             // no one called the cleanup elsewhere.
             Logger.CheckAndRemoveExpiredTracePoints();
+            TracePoint[] tracePoints;
+            lock (Logger.tracePoints)
+            {
+                tracePoints = Logger.tracePoints.ToArray();
+            }
 
-
-            foreach (var tracePoint in Logger.tracePoints)
+            foreach (var tracePoint in tracePoints)
             {
                 // Rebuilt for each trace point, so a condition that changes the context cannot
                 // affect the next point.

@@ -1,6 +1,7 @@
 using EvreNia.Station;
 using MQTTnet;
 using Newtonsoft.Json.Linq;
+using Serilog.Events;
 using Xunit;
 
 namespace EvreNia.Tests
@@ -85,6 +86,30 @@ namespace EvreNia.Tests
             var day = JArray.Parse(File.ReadAllText(Path.Combine(StationRuntime.ConfigPathStats, $"FluxCapacitorStats_{DateTime.UtcNow:yyyyMMdd}.json")));
             Assert.True((int)day.Last["TopicSubscriptions"]["counted/topic"] >= 1);
             Assert.True((long)day.Last["BytesReceived"] >= 5 && (long)day.Last["BytesSent"] > 0);
+        }
+
+        [Fact]
+        public void TracePointsAreKeptWhileEventsAreLoggedFromManyThreads()
+        {
+            string prefix = Guid.NewGuid().ToString("N");
+            var sink = new TracePointSink();
+            var logEvent = new LogEvent(DateTimeOffset.Now, LogEventLevel.Information, null, MessageTemplate.Empty, Array.Empty<LogEventProperty>());
+            Parallel.For(0, 2000, i =>
+            {
+                Logger.AddTracePoint(new TracePoint { MqttTopic = prefix + i, ExpiryUtc = DateTime.UtcNow.AddMinutes(1), MatchCondition = _ => false });
+                sink.Emit(logEvent);
+            });
+            Assert.Equal(2000, Logger.ListTracePoints().Split(prefix).Length - 1);
+            Logger.RemoveAllTracePoints();
+        }
+
+        [Fact]
+        public void BrokerStatsCountEveryPublishFromManyThreads()
+        {
+            string prefix = Guid.NewGuid().ToString("N");
+            Parallel.For(0, 400000, i => BrokerStatsAccumulator.IncrementPublishAsync(prefix + i % 50).Wait());
+            var publishes = JObject.Parse(BrokerStatsAccumulator.CurrentStats())["TopicPublishes"];
+            Assert.All(Enumerable.Range(0, 50), i => Assert.Equal(8000, (int)publishes[prefix + i]));
         }
     }
 }
