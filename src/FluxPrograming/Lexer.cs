@@ -165,8 +165,8 @@ namespace EvreNia.FluxPrograming
                 if (matchToken.Type == TokenType.WHITESPACE)
                 {
 
-                    // Whitespace tokens are never emitted. HandleIndentation advances line itself,
-                    // and column is not advanced past the whitespace.
+                    // Whitespace tokens are never emitted. HandleIndentation advances line and
+                    // column past the whitespace.
                     HandleIndentation(matchToken, tokens, ref line, ref column);
                     sourceCode = sourceCode.Substring(maxTokenLength);
                 }
@@ -210,24 +210,19 @@ namespace EvreNia.FluxPrograming
         }
 
         /// <summary>
-        /// Depth counts only leading tabs; spaces add nothing. Every split segment adds one to
-        /// line, including the first segment, which sits on the current line, so a single "\n" adds
-        /// 2.
+        /// Depth counts only leading tabs; spaces add nothing. Only the text after the last newline
+        /// is the next line's indentation.
         /// </summary>
         private void HandleIndentation(Token token, List<Token> tokens, ref int line, ref int column)
         {
             bool hasNewline = token.Value.Contains("\n");
             string[] lines = token.Value.Split('\n');
+            UpdateLineAndColumn(token, ref line, ref column);
 
-            foreach (string lineValue in lines)
+            foreach (string lineValue in lines.Skip(lines.Length - 1))
             {
-                line++;
-                column = 1;
-
-                // Skips only whitespace with no newline that is all spaces, such as the gap
-                // between words. Any whitespace with a newline, including blank lines, still runs
-                // the indent check below.
-                if (lineValue.All(c => c == ' ') && !hasNewline)
+                // Skips whitespace with no newline, such as the gap between words.
+                if (!hasNewline)
                 {
                     continue;
                 }

@@ -78,8 +78,8 @@ namespace EvreNia.FluxProgramming
 
         /// <summary>
         /// Collects top-level PUBLISH and IF statements. A token of any other type is skipped one
-        /// at a time. After each statement one more token is consumed. Returns the node only when
-        /// exactly one statement was found, otherwise null.
+        /// at a time. Returns the node when exactly one statement was found, a Script holding them
+        /// as RunActions when more were found, otherwise null.
         /// </summary>
         public ASTNode Parse()
         {
@@ -96,9 +96,17 @@ namespace EvreNia.FluxProgramming
                 {
                     scriptNodes.Add(ParseIfStatement());
                 }
-                ConsumeToken();
+                else
+                {
+                    ConsumeToken();
+                }
             }
 
+            if (scriptNodes.Count > 1)
+            {
+                script.RunActions = scriptNodes;
+                return script;
+            }
             return scriptNodes.Count == 1 ? scriptNodes[0] : null;
         }
 
@@ -176,7 +184,8 @@ namespace EvreNia.FluxProgramming
         }
 
         /// <summary>
-        /// Accepts only VARIABLE, IDENTIFIER, STRING or VALUE, and throws on anything else.
+        /// Accepts only VARIABLE, IDENTIFIER, STRING, JSON, NUMBER or VALUE, and throws on anything
+        /// else.
         /// </summary>
         public ASTNode ParseIdentifierValue()
         {
@@ -189,6 +198,8 @@ namespace EvreNia.FluxProgramming
                     ConsumeToken();
                     return new IdentifierExpression { Token = idToken };
                 case TokenType.STRING:
+                case TokenType.JSON:
+                case TokenType.NUMBER:
                 case TokenType.VALUE:
                     var valueToken = CurrentToken;
                     ConsumeToken();
@@ -231,8 +242,8 @@ namespace EvreNia.FluxProgramming
         }
 
         /// <summary>
-        /// Returns null and consumes nothing for any token other than IDENTIFIER, STRING or NUMBER.
-        /// Callers get a null node.
+        /// Returns null and consumes nothing for any token other than IDENTIFIER, VARIABLE, STRING,
+        /// JSON or NUMBER. Callers get a null node.
         /// </summary>
         public ASTNode ParsePrimaryExpression()
         {
@@ -244,7 +255,11 @@ namespace EvreNia.FluxProgramming
                 ConsumeToken();
                 return new IdentifierExpression { Token = idToken };
             }
-            else if (CurrentToken.Type == TokenType.STRING || CurrentToken.Type == TokenType.NUMBER)
+            else if (CurrentToken.Type == TokenType.VARIABLE)
+            {
+                return ParseVariable();
+            }
+            else if (CurrentToken.Type == TokenType.STRING || CurrentToken.Type == TokenType.JSON || CurrentToken.Type == TokenType.NUMBER)
             {
                 var literalToken = CurrentToken;
                 ConsumeToken();
@@ -294,6 +309,8 @@ namespace EvreNia.FluxProgramming
 
             if (CurrentToken.Type == TokenType.IDENTIFIER ||
                 CurrentToken.Type == TokenType.STRING ||
+                CurrentToken.Type == TokenType.JSON ||
+                CurrentToken.Type == TokenType.NUMBER ||
                 CurrentToken.Type == TokenType.VARIABLE)
             {
                 message = ParseIdentifierValue();  // Handles variables and literals
@@ -423,9 +440,9 @@ namespace EvreNia.FluxProgramming
                             var variableName = variableExpression.Name;
                             return $"{pair.Key} = GetTopicPayload(\"{variableName}\")";
                         }
-                        else if (pair.Value is LiteralExpression { Value.Type: TokenType.STRING })
+                        else if (pair.Value is LiteralExpression { Value.Type: TokenType.STRING or TokenType.JSON })
                         {
-                            // A STRING literal already generates with quotes.
+                            // A STRING or JSON literal already generates with quotes.
                             return $"{pair.Key} = {Generate(pair.Value)}";
                         }
                         else
@@ -451,6 +468,8 @@ namespace EvreNia.FluxProgramming
                     // A null Message generates "", which leaves the call text as
                     // SendPublishOfTopic("topic", ).
                     return $"StationRuntime.SendPublishOfTopic(\"{topic}\", {message});";
+                case Script script:
+                    return string.Join("\n", script.RunActions.Select(Generate));
             }
             return "";
         }

@@ -62,10 +62,9 @@ namespace EvreNia.FluxProgramming
                 }
                 else if (tokenInfo.CSharp.Contains("{1}"))
                 {
-                    // A template with {1} takes the following token's value and consumes it.
-                    // Indexing _tokens[_position + 1] throws on the last token; the ?. only guards
-                    // against a null entry, not the missing index.
-                    _csharpCode.AppendFormat(tokenInfo.CSharp, token.Value, _tokens[_position + 1]?.Value);
+                    // A template with {1} takes the following token's value and consumes it. On the
+                    // last token there is none, and {1} stays empty.
+                    _csharpCode.AppendFormat(tokenInfo.CSharp, token.Value, _tokens.ElementAtOrDefault(_position + 1)?.Value);
                     _position++; // increment the position so that it skips the next token (that was part of the statement)
                 }
                 else

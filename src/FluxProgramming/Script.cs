@@ -3,7 +3,7 @@ namespace EvreNia.FluxProgramming
     /// <summary>
     /// Holds a trigger with start-up and run action lists; every list starts empty, never null.
     /// </summary>
-    public class Script
+    public class Script : ASTNode
     {
         public ASTNode Trigger { get; set; }
         public List<ASTNode> StartActions { get; set; } = new List<ASTNode>();

@@ -47,6 +47,16 @@ namespace EvreNia.Tests
         }
 
         [Fact]
+        public void Tokenize_PositionsAndIndentOnlyAfterNewline()
+        {
+            var tokens = new Lexer().Tokenize("IF a\tIS b\n\tSET c TO 1\n\tSET d TO 2");
+            Assert.Equal(new[] { TokenType.IF, TokenType.IDENTIFIER, TokenType.EQUALS, TokenType.IDENTIFIER, TokenType.INDENT, TokenType.SET, TokenType.IDENTIFIER,
+                TokenType.TO, TokenType.NUMBER, TokenType.SET, TokenType.IDENTIFIER, TokenType.TO, TokenType.NUMBER, TokenType.DEDENT }, tokens.Select(t => t.Type));
+            Assert.Equal((1, 4), (tokens[1].Line, tokens[1].Column));
+            Assert.Equal((3, 6), (tokens[10].Line, tokens[10].Column));
+        }
+
+        [Fact]
         public void AST_BuildsPublishWithPairs()
         {
             var publish = Assert.IsType<PublishStatement>(new ASTParser(Lex(Publish)).Parse());
@@ -60,6 +70,8 @@ namespace EvreNia.Tests
         [InlineData(Publish, "StationRuntime.SendPublishOfTopic(\"sensors/out\", new { temp = GetTopicPayload(\"t\"), unit = \"celsius\" });")]
         [InlineData("PUBLISH sensors/out TO \"hello\"", "StationRuntime.SendPublishOfTopic(\"sensors/out\", \"hello\");")]
         [InlineData("PUBLISH sensors/out TO reading", "StationRuntime.SendPublishOfTopic(\"sensors/out\", reading);")]
+        [InlineData("PUBLISH sensors/out TO 5", "StationRuntime.SendPublishOfTopic(\"sensors/out\", 5);")]
+        [InlineData("PUBLISH sensors/out TO \"42\"", "StationRuntime.SendPublishOfTopic(\"sensors/out\", \"42\");")]
         [InlineData("PUBLISH sensors/out TO unit IS \"celsius\"", "StationRuntime.SendPublishOfTopic(\"sensors/out\", new { unit = \"celsius\" });")]
         public void Generate_Publish(string script, string expected)
         {
@@ -71,6 +83,14 @@ namespace EvreNia.Tests
         {
             var script = "IF temp IS 5\n\tSET x TO 1\nELSE IF temp IS 6\n\tSET x TO 2\nELSE\n\tSET x TO 3";
             Assert.Equal("if (temp == 5)\n{\nx = 1;\n}\nelse if (temp == 6)\n{\nx = 2;\n}\nelse\n{\nx = 3;\n}\n", ToCSharp(script));
+        }
+
+        [Theory]
+        [InlineData("IF $t ABOVE 1\n\tSET x TO $s", "if (GetTopicPayload(\"t\") > 1)\n{\nx = GetTopicPayload(\"s\");\n}\n")]
+        [InlineData("PUBLISH a TO x\nPUBLISH b TO y", "StationRuntime.SendPublishOfTopic(\"a\", x);\nStationRuntime.SendPublishOfTopic(\"b\", y);")]
+        public void Generate_VariablesAndSeveralStatements(string script, string expected)
+        {
+            Assert.Equal(expected, ToCSharp(script));
         }
 
         [Fact]
