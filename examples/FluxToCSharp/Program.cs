@@ -2,7 +2,7 @@ using EvreNia.FluxPrograming;
 using EvreNia.FluxProgramming;
 
 // Usage: dotnet run --project examples/FluxToCSharp -- <script.flux>
-// Prints the C# generated from a Flux script holding one PUBLISH or IF statement.
+// Prints the C# generated from a Flux script of PUBLISH and IF statements.
 if (args.Length != 1)
 {
     Console.Error.WriteLine("Usage: FluxToCSharp <script.flux>");
@@ -31,7 +31,7 @@ finally
 
 if (node == null)
 {
-    Console.Error.WriteLine("Parse error: the script must hold exactly one PUBLISH or IF statement.");
+    Console.Error.WriteLine("Parse error: the script holds no PUBLISH or IF statement.");
     return 1;
 }
 
