@@ -167,8 +167,9 @@ namespace EvreNia.Assets
 
             if (eventType == AssetEventType.Start)
             {
-                // Each start makes a new 60 second timer; a start before the last one fires leaves
-                // the old timer running, and both will clear the retries.
+                // Each start makes a new 60 second timer; a start before the last one fires disposes
+                // of the old timer, so only the newest start clears the retries.
+                _resetRetriesTimer?.Dispose();
                 _resetRetriesTimer = new Timer(60000);
                 _resetRetriesTimer.Elapsed += (sender, e) =>
                 {

@@ -190,6 +190,7 @@ namespace EvreNia.Assets
         private string RunWithMode(Func<ProcessStartInfoBuilder, ProcessStartInfo> buildMode)
         {
             System.String feedback = "";
+            Action<LogFeedbackType, string> capture = null;
             try
             {
                 PrepareRun();
@@ -197,9 +198,9 @@ namespace EvreNia.Assets
                 // SystemProcess builds this mode's arguments when it starts.
                 buildMode(processStartInfoBuilder);
                 this.AssetProcess = CreateSystemProcess(true);
-                // The capture handler is added to the shared process on every call, so repeated
-                // calls keep adding more capture handlers.
-                AssetProcess.Log += (LogType, data) =>
+                // The capture handler is added to the shared process on every call and removed
+                // again when the call ends.
+                AssetProcess.Log += capture = (LogType, data) =>
                 {
                     switch (LogType)
                     {
@@ -222,16 +223,21 @@ namespace EvreNia.Assets
                 CurrentState=StatusFeedback.Waiting;
                 return feedback;
             }
+            finally
+            {
+                AssetProcess.Log -= capture;
+            }
         }
 
         private void PrepareRun()
         {
             // Because the arguments pass ConfigLocation after -r, MakeConfig must run before this
-            // if the asset is to use its saved config.
+            // if the asset is to use its saved config. It is quoted, so a path with spaces stays
+            // one argument.
             this.processInfo = processStartInfoBuilder.WithFileName(Path.Combine(FileDirectory, FileName))
                 .WithShellExecute(false)
                 .WithCreateNoWindow(false)
-                .WithArguments($"-r {ConfigLocation}")
+                .WithArguments($"-r \"{ConfigLocation}\"")
                 .WithRedirectStandardOutput(true)
                 .WithRedirectStandardError(true)
                 .Build();

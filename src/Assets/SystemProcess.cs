@@ -224,6 +224,9 @@ namespace EvreNia.Assets
             // Build returns the builder's shared ProcessStartInfo, so this object and the
             // StartInfo below are the same instance.
             var buildingBlocksInfo = _builder.Build();
+            // A process from an earlier Run that still runs is destroyed, not left behind.
+            if (IsProcessRunning())
+                DestroyProcess();
             process = new Process() { StartInfo = _builder.Build() };
             CommisionProcess();
             process!.StartInfo.Arguments = buildingBlocksInfo.Arguments;
@@ -272,13 +275,13 @@ namespace EvreNia.Assets
         }
 
         /// <summary>
-        /// Dispose throws when process is already null, for example after an exit or a Stop has run
-        /// DestroyProcess.
+        /// Dispose leaves process alone when it is already null, for example after an exit or a Stop
+        /// has run DestroyProcess.
         /// </summary>
         public void Dispose()
         {
             //just for safety
-            process!.Dispose();
+            process?.Dispose();
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -287,7 +290,7 @@ namespace EvreNia.Assets
         {
             if (disposing)
             {
-                process!.Dispose();
+                process?.Dispose();
             }
         }
     }

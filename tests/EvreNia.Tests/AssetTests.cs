@@ -19,10 +19,10 @@ namespace EvreNia.Tests
             this.station = station;
         }
 
-        private static RunningAsset Install(string name)
+        private static RunningAsset Install(string name, string folderPrefix = "")
         {
             var key = Guid.NewGuid();
-            string folder = Path.Combine(StationRuntime.ConfigAssetLocation, key.ToString());
+            string folder = Path.Combine(StationRuntime.ConfigAssetLocation, folderPrefix + key);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "lathe.sh"), LatheProgram);
             File.SetUnixFileMode(Path.Combine(folder, "lathe.sh"), (UnixFileMode)0b111_101_101);
@@ -72,7 +72,8 @@ namespace EvreNia.Tests
         [Fact]
         public async Task RunPassesTheConfigFileAndTheStatusFollowsTheProgram()
         {
-            RunningAsset asset = Install("LatheRun");
+            // A folder with spaces in its path, as under a CONFIG_PATH that has them.
+            RunningAsset asset = Install("LatheRun", "lathe run ");
             await station.Command("-assetConfigSave LatheRun {\"interval\": 7}");
             using var traces = await station.Listen("$SYS/Calrorel/Log/Traces/lathe");
             await station.Command("-addTraceLog topic=lathe,messageContains=running with");
@@ -150,6 +151,30 @@ namespace EvreNia.Tests
             Assert.StartsWith("Your LatheGone was removed", await station.Command("-Ut LatheGone token"));
             Assert.Null(StationRuntime.Assets.Find("LatheGone"));
             Assert.False(Directory.Exists(Path.Combine(StationRuntime.ConfigAssetLocation, asset.AssetSingleKey.ToString())));
+        }
+    }
+
+    /// <summary>
+    /// Asset parts that need no station, so they run beside the station tests.
+    /// </summary>
+    public class AssetPartTests
+    {
+        [Fact]
+        public async Task ASecondStartReplacesTheRetryTimerSoAStopKeepsTheRetries()
+        {
+            var asset = new RunningProcessAsset("", "lathe.sh", Guid.NewGuid(), Guid.Empty, "", "Lathe", new List<AssetEvent>(), RebootPolicy.OnFailureWithMaxRetries, 3, 0, "", "");
+            asset.CurrentRetries = 2;
+            asset.AddEvent(AssetEventType.Start);
+            asset.AddEvent(AssetEventType.Start);
+            asset.AddEvent(AssetEventType.Stop);
+            await Task.Delay(61000);
+            Assert.Equal(2, asset.CurrentRetries);
+        }
+
+        [Fact]
+        public void ASystemProcessWithoutAProcessIsDisposedSafely()
+        {
+            new SystemProcess(new ProcessStartInfoBuilder()).Dispose();
         }
     }
 }
