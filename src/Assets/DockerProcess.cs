@@ -56,7 +56,7 @@ namespace EvreNia.Assets
         public async Task RunAsync()
         {
             _logCancellationTokenSource = new CancellationTokenSource();
-            this.StreamContainerLogsAsync(_logCancellationTokenSource.Token); // Start log streaming
+            this.StreamContainerLogsAsync(_logCancellationTokenSource.Token).ContinueWith(task => LogError(task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted); // Start log streaming
             await _client.Containers.StartContainerAsync(ContainerID, new ContainerStartParameters(), default(CancellationToken));
             _statusCheckTimer.Change(0, StatusCheckInterval);
 
@@ -164,15 +164,29 @@ namespace EvreNia.Assets
 
         public async void Run()
         {
-
-            await _client.Containers.StartContainerAsync(ContainerID, null, default(CancellationToken));
+            try
+            {
+                await _client.Containers.StartContainerAsync(ContainerID, null, default(CancellationToken));
+            }
+            catch (Exception ex)
+            {
+                // An engine error must not end the station from this async void method.
+                LogError(ex.Message);
+            }
         }
 
         public async void Stop()
         {
-
-            await _client.Containers.StopContainerAsync(ContainerID, new ContainerStopParameters(), default(CancellationToken));
-            _logCancellationTokenSource?.Cancel();
+            try
+            {
+                await _client.Containers.StopContainerAsync(ContainerID, new ContainerStopParameters(), default(CancellationToken));
+                _logCancellationTokenSource?.Cancel();
+            }
+            catch (Exception ex)
+            {
+                // An engine error must not end the station from this async void method.
+                LogError(ex.Message);
+            }
         }
 
         public async Task InstallAsync()

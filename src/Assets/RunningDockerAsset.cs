@@ -169,12 +169,11 @@ public class RunningDockerAsset : RunningAsset, IAssetInfo, IRestartPolicy
     }
 
     /// <summary>
-    /// RunAsync is not awaited, so Run returns before the container has started, and a failure
-    /// inside it never reaches the caller.
+    /// Waits for the engine to start the container, so a failure reaches the caller.
     /// </summary>
     public override void Run()
     {
-        ((DockerProcess)AssetProcess).RunAsync();
+        ((DockerProcess)AssetProcess).RunAsync().Wait();
     }
 
     public override string RunDefaultConfig()
@@ -188,12 +187,12 @@ public class RunningDockerAsset : RunningAsset, IAssetInfo, IRestartPolicy
     }
 
     /// <summary>
-    /// StopAsync is not awaited, so the Stop event is recorded and WasStoppedManually is set before
-    /// the container has actually stopped.
+    /// Waits for the engine to stop the container, so a failure reaches the caller before the Stop
+    /// event is recorded and WasStoppedManually is set.
     /// </summary>
     public override void Stop()
     {
-        ((DockerProcess)AssetProcess).StopAsync();
+        ((DockerProcess)AssetProcess).StopAsync().Wait();
         //We don't need to save the new state
         //because everytime we ask for the status of the asset
         //we check if the process is running or not

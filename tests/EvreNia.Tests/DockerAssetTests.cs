@@ -60,11 +60,14 @@ namespace EvreNia.Tests
                 await Status(data, id, "Running");
 
                 // The engine goes away (its socket moved off) while the status timer runs: the
-                // station logs it and goes on, and sees the container again once it is back.
+                // station logs it and goes on, answers that -R and -S failed, and sees the
+                // container again once it is back.
                 var error = new TaskCompletionSource();
                 asset.Log += (type, text, key, name) => _ = type == RunningAsset.LogFeedbackType.Error && error.TrySetResult();
                 File.Move(socket, socket + ".away");
                 await error.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.StartsWith("Failed to start the asset", await station.Command("-R " + id));
+                Assert.StartsWith($"Failed to stop asset {id}", await station.Command("-S " + id));
                 File.Move(socket + ".away", socket);
                 await station.Command("-S " + id);
                 await Status(data, id, "Waiting");
@@ -79,6 +82,12 @@ namespace EvreNia.Tests
                 Assert.Contains("successfully uninstalled", await station.Command("-U " + id));
                 await Assert.ThrowsAsync<DockerContainerNotFoundException>(() => docker.Containers.InspectContainerAsync(asset.ContainerID));
                 await Assert.ThrowsAsync<DockerImageNotFoundException>(() => docker.Images.DeleteImageAsync(Image, new ImageDeleteParameters()));
+
+                // Stopping the container that is gone is logged, not thrown.
+                var stopError = new TaskCompletionSource<string>();
+                asset.AssetProcess.Log += (type, text) => _ = type == RunningAsset.LogFeedbackType.Error && stopError.TrySetResult(text);
+                asset.AssetProcess.Stop();
+                Assert.Contains("No such container", await stopError.Task.WaitAsync(TimeSpan.FromSeconds(20)));
             }
             finally
             {
