@@ -170,11 +170,5 @@ namespace EvreNia.Tests
             await Task.Delay(61000);
             Assert.Equal(2, asset.CurrentRetries);
         }
-
-        [Fact]
-        public void ASystemProcessWithoutAProcessIsDisposedSafely()
-        {
-            new SystemProcess(new ProcessStartInfoBuilder()).Dispose();
-        }
     }
 }

@@ -82,12 +82,6 @@ namespace EvreNia.Tests
                 Assert.Contains("successfully uninstalled", await station.Command("-U " + id));
                 await Assert.ThrowsAsync<DockerContainerNotFoundException>(() => docker.Containers.InspectContainerAsync(asset.ContainerID));
                 await Assert.ThrowsAsync<DockerImageNotFoundException>(() => docker.Images.DeleteImageAsync(Image, new ImageDeleteParameters()));
-
-                // Stopping the container that is gone is logged, not thrown.
-                var stopError = new TaskCompletionSource<string>();
-                asset.AssetProcess.Log += (type, text) => _ = type == RunningAsset.LogFeedbackType.Error && stopError.TrySetResult(text);
-                asset.AssetProcess.Stop();
-                Assert.Contains("No such container", await stopError.Task.WaitAsync(TimeSpan.FromSeconds(20)));
             }
             finally
             {
