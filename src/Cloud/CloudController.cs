@@ -74,7 +74,8 @@ namespace EvreNia.Cloud
                         {
                             Connect();
                             CurrentUser = userAccount;
-                            PrepareAccounts(); // save accounts of user to give it for other functions
+                            if (!PrepareAccounts()) // save accounts of user to give it for other functions
+                                return AuthFirebaseFeedback.LoginFailed;
                             return AuthFirebaseFeedback.Ok;
                         }
                         else
@@ -149,9 +150,9 @@ namespace EvreNia.Cloud
 
             if (accounts != null)
             {
-                var accountlist = (JArray)GetFromKey(accounts, "accounts");
                 try
                 {
+                    var accountlist = (JArray)GetFromKey(accounts, "accounts");
                     AccountsID = accountlist.ToObject<string[]>().ToList();
                     if (AccountsID.Count > 0)
                     {
@@ -266,7 +267,7 @@ namespace EvreNia.Cloud
 
         public static bool ProvideSparrowInfo(string data, string stationID)
         {
-            if(CurrentUser != null && !CurrentUserAccount.Equals(""))
+            if(CurrentUser != null && !string.IsNullOrEmpty(CurrentUserAccount))
             {
                if( PostToFirebase("Sparrow/" + CurrentUserAccount + "/" + stationID, data))
                     return true;

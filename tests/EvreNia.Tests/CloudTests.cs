@@ -23,6 +23,9 @@ namespace EvreNia.Tests
         {
             Assert.False(station.SparrowBeforeLogin);
             Assert.StartsWith("You were kicked", station.ListBeforeLogin);
+            // A user with no accounts: the login fails and leaves no account to report to.
+            Assert.Equal("EvreNia Boss told me your password is not valid! 😭", station.LoginWithoutAccounts);
+            Assert.False(station.SparrowWithoutAccount);
             Assert.StartsWith("Not a valid e-mail", await station.Command("-L notanemail x"));
             Assert.Equal("Login Done! 👍 Current account selected is Demo Workshop", await station.Command($"-L {User} demo-password"));
             // A wrong password afterwards must not end the open session.

@@ -50,10 +50,19 @@ namespace EvreNia.Tests
             // Taken before any test logs in to the cloud, since the login lasts for the whole run.
             SparrowBeforeLogin = EvreNia.Cloud.CloudController.ProvideSparrowInfo("{}", StationRuntime.id.ToString());
             ListBeforeLogin = Command("-l").GetAwaiter().GetResult();
+            // Then a first login by a user with no accounts, which selects no account.
+            string auth = Path.Combine(Cloud, "firebase", "auth.json");
+            var users = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(auth));
+            users.Add(Newtonsoft.Json.Linq.JObject.FromObject(new { email = "new@evrenia.test", password = "new-password", localId = "newUser0001" }));
+            File.WriteAllText(auth, users.ToString());
+            LoginWithoutAccounts = Command("-L new@evrenia.test new-password").GetAwaiter().GetResult();
+            SparrowWithoutAccount = EvreNia.Cloud.CloudController.ProvideSparrowInfo("{}", StationRuntime.id.ToString());
         }
 
         public bool SparrowBeforeLogin { get; }
         public string ListBeforeLogin { get; }
+        public string LoginWithoutAccounts { get; }
+        public bool SparrowWithoutAccount { get; }
 
         public static string RepoRoot
         {
