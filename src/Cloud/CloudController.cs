@@ -392,7 +392,8 @@ namespace EvreNia.Cloud
                             var mainprocess = getMainProcessFile(asset, CalrorelAPI.SystemDetector.GetOperatingSystemAsset(), version);
                             StationRuntime.UnzipTo(downloadedData.Value.Value, reference);
                             var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
-
+                            if (feedback != Assets.RunningAsset.InstallFeedback.Success)
+                                return "";
 
                             now++;
 
@@ -508,7 +509,8 @@ namespace EvreNia.Cloud
                             var mainprocess = getMainProcessFile(asset, CalrorelAPI.SystemDetector.GetOperatingSystemAsset(), version);
                             StationRuntime.UnzipTo(downloadedData.Value.Value, reference);
                             var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
-
+                            if (feedback != Assets.RunningAsset.InstallFeedback.Success)
+                                return "";
 
                             now++;
 
@@ -537,7 +539,7 @@ namespace EvreNia.Cloud
                             var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
 
 
-                            return deploymentId.ToString();
+                            return feedback == Assets.RunningAsset.InstallFeedback.Success ? deploymentId.ToString() : "";
                         }
                         else
                         {
