@@ -361,10 +361,9 @@ namespace EvreNia.Cloud
                         now = jsonObject.SelectToken("models.full").Value<int>("used");
 
                     }
-                    if (asset.Equals("docker_sqlserver"))
-                    { totalcapacity = 10; now = 0; }
-
                 }
+                if (asset.Equals("docker_sqlserver"))
+                { totalcapacity = 10; now = 0; }
 
 
                 if (totalcapacity > now)
@@ -478,10 +477,9 @@ namespace EvreNia.Cloud
                         now = jsonObject.SelectToken("models.full").Value<int>("used");
 
                     }
-                    if (asset.Equals("docker_sqlserver"))
-                    { totalcapacity = 10; now = 0; }
-
                 }
+                if (asset.Equals("docker_sqlserver"))
+                { totalcapacity = 10; now = 0; }
 
 
                 if (totalcapacity > now)
