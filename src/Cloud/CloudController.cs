@@ -631,7 +631,7 @@ namespace EvreNia.Cloud
                 var data = GetDownloadMetadataFirebase(node);
                 var link = GetDownloadLinkFromFirebase(node);
                 var task = new Task<byte[]?>(() => {
-                    var client = new WebClient();
+                    using var client = new WebClient();
                     return client.DownloadDataTaskAsync(new Uri(link)).Result;
 
             });
