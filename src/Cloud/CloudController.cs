@@ -390,7 +390,7 @@ namespace EvreNia.Cloud
                             var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                             var mainprocess = getMainProcessFile(asset, CalrorelAPI.SystemDetector.GetOperatingSystemAsset(), version);
                             StationRuntime.UnzipTo(downloadedData.Value.Value, reference);
-                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
                             if (feedback != Assets.RunningAsset.InstallFeedback.Success)
                                 return "";
 
@@ -418,7 +418,7 @@ namespace EvreNia.Cloud
                             var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                             var mainprocess = "";
 
-                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
 
 
                             return feedback == Assets.RunningAsset.InstallFeedback.Success ? deploymentId.ToString() : "";
@@ -431,7 +431,7 @@ namespace EvreNia.Cloud
                                 var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                                 var mainprocess = "";
 
-                                var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                                var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
 
 
 
@@ -506,7 +506,7 @@ namespace EvreNia.Cloud
                             var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                             var mainprocess = getMainProcessFile(asset, CalrorelAPI.SystemDetector.GetOperatingSystemAsset(), version);
                             StationRuntime.UnzipTo(downloadedData.Value.Value, reference);
-                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
                             if (feedback != Assets.RunningAsset.InstallFeedback.Success)
                                 return "";
 
@@ -534,7 +534,7 @@ namespace EvreNia.Cloud
                             var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                             var mainprocess = "";
 
-                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                            var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
 
 
                             return feedback == Assets.RunningAsset.InstallFeedback.Success ? deploymentId.ToString() : "";
@@ -547,7 +547,7 @@ namespace EvreNia.Cloud
                                 var reference = Path.Combine(StationRuntime.ConfigAssetLocation, deploymentId.ToString());
                                 var mainprocess = "";
 
-                                var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, (Guid)deploymentId, "", "");
+                                var feedback = StationRuntime.InstallAsset(asset, reference, mainprocess, deploymentId, "", "");
 
 
 
