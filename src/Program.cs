@@ -37,7 +37,6 @@ internal class Program
         // Command-line handling runs before ConfigureServices, so anything it changes is in place
         // before the settings files and the log are read.
         StationRuntime.ProcessCommand(args);
-        var cfLogPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // setup logging
         Log.Logger = new LoggerConfiguration()
           .WriteTo.Console()

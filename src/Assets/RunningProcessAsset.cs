@@ -189,7 +189,7 @@ namespace EvreNia.Assets
         /// </summary>
         private string RunWithMode(Func<ProcessStartInfoBuilder, ProcessStartInfo> buildMode)
         {
-            System.String feedback = "";
+            string feedback = "";
             Action<LogFeedbackType, string> capture = null;
             try
             {

@@ -317,7 +317,6 @@ namespace EvreNia.Cloud
                                 JObject jsonObject = JObject.Parse(item.Object.ToString());
 
                                 // Access the JObject properties and values as needed
-                                var totalcapacity = jsonObject.SelectToken("models.full").Value<int>("quantity");
                                 now = jsonObject.SelectToken("models.full").Value<int>("used");
 
 

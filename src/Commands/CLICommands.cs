@@ -171,27 +171,21 @@ namespace EvreNia.Commands
                 {
                     string version = "1.0.0";
                     CalrorelAPI.Content.Asset assetApi = new CalrorelAPI.Content.Asset();
-                    string aPItoken = StationRuntime.ConfigAssetLocation; // token is stored in config locations
-
                     try
                     {
                         // Wait() blocks until the install completes. A failure inside the task
                         // surfaces here as an exception, which the catch below turns into a
                         // failure reply with an empty id.
-                        assetApi.Install(Argument0, isInstallWithToken, SystemDetector.GetOperatingSystemAsset(), aPItoken, StationRuntime.id.ToString()).Wait();
+                        assetApi.Install(Argument0, isInstallWithToken, SystemDetector.GetOperatingSystemAsset(), StationRuntime.ConfigAssetLocation, StationRuntime.id.ToString()).Wait();
                         if (assetApi.InstallResult != null)
                         {
                             Guid id = assetApi.AssetData.AssetGuid;
                             if (assetApi.InstallResult.AssetInstalled)
                             {
-                                MemoryStream blackMS = assetApi.InstallResult.BlackImage;
-                                MemoryStream colorMS = assetApi.InstallResult.ColorImage;
                                 // The black and color images are sent to the runtime as base64
                                 // strings, so both streams are read out to byte arrays first.
-                                byte[] bBlackBytes = blackMS.ToArray();
-                                byte[] bColorBytes = colorMS.ToArray();
-                                string blackBase64 = Convert.ToBase64String(bBlackBytes);
-                                string colorBase64 = Convert.ToBase64String(bColorBytes);
+                                string blackBase64 = Convert.ToBase64String(assetApi.InstallResult.BlackImage.ToArray());
+                                string colorBase64 = Convert.ToBase64String(assetApi.InstallResult.ColorImage.ToArray());
                                 // install the asset at the controller
                                 StationRuntime.InstallAsset(isInstallWithToken, assetApi.AssetData.FullAssetPath, assetApi.InstallResult.BinaryName, assetApi.AssetData.AssetGuid, colorBase64, blackBase64);
                                 provideAssetInstallationResult(id.ToString(), isInstallWithToken, version, true);
@@ -215,20 +209,18 @@ namespace EvreNia.Commands
                 }
                 else if (isUninstall != null)
                 {
-                    string AssetFullPath = "";
-                    Instances.UninstallFeedback feedback = EvreNia.Cloud.CloudController.UninstallAsset(isUninstall, out AssetFullPath);
-                    ProvideAssetUninstallationResult(isUninstall, AssetFullPath, feedback);
+                    Instances.UninstallFeedback feedback = EvreNia.Cloud.CloudController.UninstallAsset(isUninstall, out string assetType);
+                    ProvideAssetUninstallationResult(isUninstall, assetType, feedback);
                 }
                 else if (isUninstallWithToken != null)
                 {
-                    string AssetFullPath = "";
                     CalrorelAPI.Content.Asset assetApi = new CalrorelAPI.Content.Asset();
-                    Instances.UninstallFeedback feedback = StationRuntime.UninstallAsset(isUninstallWithToken, out AssetFullPath);
+                    Instances.UninstallFeedback feedback = StationRuntime.UninstallAsset(isUninstallWithToken, out string assetType);
                     // The cloud removal is only attempted after the local uninstall reports Ok.
                     // Any other local result is forwarded to the reply unchanged.
                     if (feedback == Instances.UninstallFeedback.Ok)
                     {
-                        task = assetApi.Remove(Argument0, AssetFullPath, StationRuntime.id.ToString());
+                        task = assetApi.Remove(Argument0, assetType, StationRuntime.id.ToString());
                         // Waits up to 20000 ms, which is 20 s. Reading task.Result afterwards
                         // blocks again if the task has not finished by then.
                         task.Wait(20000);
@@ -244,7 +236,7 @@ namespace EvreNia.Commands
                         }
 
                     }
-                    ProvideAssetUninstallationResult(isUninstallWithToken, AssetFullPath, feedback);
+                    ProvideAssetUninstallationResult(isUninstallWithToken, assetType, feedback);
                 }
                 else if (isStart != null)
                 {
@@ -301,8 +293,7 @@ namespace EvreNia.Commands
                 }
                 else if (isAssetConfigLoad != null)
                 {
-                    string jsonConfig = "";
-                    Instances.ConfigFeedback feedback = StationRuntime.LoadConfig(isAssetConfigLoad, out jsonConfig);
+                    Instances.ConfigFeedback feedback = StationRuntime.LoadConfig(isAssetConfigLoad, out string jsonConfig);
                     ProvideAssetConfigLoad(feedback, isAssetConfigLoad, jsonConfig);
                 }
                 else if (isAssetDefaultConfigGather != null)

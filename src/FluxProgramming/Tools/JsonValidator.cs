@@ -12,7 +12,7 @@ public class JsonValidator
         {
             // Any JSON value counts, including bare scalars such as numbers or quoted strings, not
             // only objects or arrays.
-            var type = JToken.Parse(jsonString).Type;
+            JToken.Parse(jsonString);
             return true;
         }
         catch (JsonReaderException)
