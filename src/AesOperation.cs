@@ -8,7 +8,7 @@ namespace EvreNia
 {
     public class AesOperation
     {
-        protected static string k;
+        protected static string key;
         /// <summary>
         /// Returns the Base64 form of the AES-CBC ciphertext made from the UTF-8 text.
         /// </summary>
@@ -19,9 +19,9 @@ namespace EvreNia
 
         protected static string Encrypt(string plainText)
         {
-            // The key bytes are the UTF-8 encoding of k, and AES accepts only 16, 24 or 32 bytes,
+            // The key bytes are the UTF-8 encoding of key, and AES accepts only 16, 24 or 32 bytes,
             // so any other length throws.
-            k = "REPLACE_WITH_KEY";
+            key = "REPLACE_WITH_KEY";
             // A new all-zero IV is made on each call, so the same text always encrypts to the same
             // output.
             byte[] IV = new byte[16];
@@ -29,7 +29,7 @@ namespace EvreNia
 
             using (Aes aes = Aes.Create())
             {
-                aes.Key = Encoding.UTF8.GetBytes(k);
+                aes.Key = Encoding.UTF8.GetBytes(key);
                 aes.IV = IV;
 
                 ICryptoTransform encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
@@ -78,13 +78,13 @@ namespace EvreNia
         /// </summary>
         protected static string Decrypt(string cipherText)
         {
-            k = "REPLACE_WITH_KEY";
+            key = "REPLACE_WITH_KEY";
             byte[] IV = new byte[16];
             byte[] buffer = Convert.FromBase64String(cipherText);
 
             using (Aes aes = Aes.Create())
             {
-                aes.Key = Encoding.UTF8.GetBytes(k);
+                aes.Key = Encoding.UTF8.GetBytes(key);
                 aes.IV = IV;
                 ICryptoTransform decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
 

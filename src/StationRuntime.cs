@@ -474,12 +474,12 @@ namespace EvreNia
             return "Asset " + idOrName + " stopped.";
         }
 
-        public string RunCheckConfig(string idOrName)
+        public string RunGetHelp(string idOrName)
         {
             return RunOnAsset(idOrName, asset => asset.RunGetHelp());
         }
 
-        public string RunDefaultHelp(string idOrName)
+        public string RunDefaultConfig(string idOrName)
         {
             return RunOnAsset(idOrName, asset => asset.RunDefaultConfig());
         }

@@ -100,9 +100,9 @@ public class RunningDockerAsset : RunningAsset, IAssetInfo, IRestartPolicy
     /// Both branches set Waiting, so a container exit never reports a failed state, whatever its
     /// exit code.
     /// </summary>
-    private void AssetProcess_onProcessExit(int obj)
+    private void AssetProcess_onProcessExit(int exitCode)
     {
-        if (obj == 0)
+        if (exitCode == 0)
         {
             CurrentState = StatusFeedback.Waiting;
         }

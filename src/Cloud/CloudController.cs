@@ -298,17 +298,17 @@ namespace EvreNia.Cloud
         }
         public static CalrorelAPI.Instances.UninstallFeedback UninstallAsset(string id,out string asset)
         {
-            var usedasset = false;
+            var assetListed = false;
             asset = "";
-            int now = 0;
-            CalrorelAPI.Instances.UninstallFeedback rets = CalrorelAPI.Instances.UninstallFeedback.NoChangesCantContactCloud;
+            int used = 0;
+            CalrorelAPI.Instances.UninstallFeedback result = CalrorelAPI.Instances.UninstallFeedback.NoChangesCantContactCloud;
             if (PrepareAssetList() == PermissionFirebaseFeedback.Granted)
             {
-                CalrorelAPI.Instances.UninstallFeedback ret = StationRuntime.UninstallAsset(id, out asset);
+                CalrorelAPI.Instances.UninstallFeedback feedback = StationRuntime.UninstallAsset(id, out asset);
 
 
                  
-                    if (ret == CalrorelAPI.Instances.UninstallFeedback.DoneWithSuccess)
+                    if (feedback == CalrorelAPI.Instances.UninstallFeedback.DoneWithSuccess)
                     {
                         foreach (var item in AssetsOfAccount)
                         {
@@ -317,36 +317,36 @@ namespace EvreNia.Cloud
                                 JObject jsonObject = JObject.Parse(item.Object.ToString());
 
                                 // Access the JObject properties and values as needed
-                                now = jsonObject.SelectToken("models.full").Value<int>("used");
+                                used = jsonObject.SelectToken("models.full").Value<int>("used");
 
 
-                                usedasset = true;
+                                assetListed = true;
 
                             }
                         }
 
-                        if (usedasset)
+                        if (assetListed)
                         {
-                            now--;
-                            setRemainingSlotsFor(asset, "full", now);
+                            used--;
+                            setRemainingSlotsFor(asset, "full", used);
                         }
                     }
-                    rets = ret;
+                    result = feedback;
                 
             }
             else
             {
-                rets = CalrorelAPI.Instances.UninstallFeedback.NoChangesCantContactCloud;
+                result = CalrorelAPI.Instances.UninstallFeedback.NoChangesCantContactCloud;
 
             }
-            return rets;
+            return result;
            
         }
         public static string InstallAsset(string asset,string version)
         {
           
             int totalcapacity = 0;
-            int now = 0;
+            int used = 0;
             if (PrepareAssetList() == PermissionFirebaseFeedback.Granted)
             {
                 foreach (var item in AssetsOfAccount)
@@ -357,15 +357,15 @@ namespace EvreNia.Cloud
 
                         // Access the JObject properties and values as needed
                         totalcapacity = jsonObject.SelectToken("models.full").Value<int>("quantity");
-                        now = jsonObject.SelectToken("models.full").Value<int>("used");
+                        used = jsonObject.SelectToken("models.full").Value<int>("used");
 
                     }
                 }
                 if (asset.Equals("docker_sqlserver"))
-                { totalcapacity = 10; now = 0; }
+                { totalcapacity = 10; used = 0; }
 
 
-                if (totalcapacity > now)
+                if (totalcapacity > used)
                 {
                     if (!asset.Equals("docker_sqlserver") && !asset.Equals("calrorel_ws_broker"))
                     {
@@ -393,9 +393,9 @@ namespace EvreNia.Cloud
                             if (feedback != Assets.RunningAsset.InstallFeedback.Success)
                                 return "";
 
-                            now++;
+                            used++;
 
-                            setRemainingSlotsFor(asset, "full", now);
+                            setRemainingSlotsFor(asset, "full", used);
 
 
                             return deploymentId.ToString();
@@ -462,7 +462,7 @@ namespace EvreNia.Cloud
         {
 
             int totalcapacity = 0;
-            int now = 0;
+            int used = 0;
             if (PrepareAssetList() == PermissionFirebaseFeedback.Granted)
             {
                 foreach (var item in AssetsOfAccount)
@@ -473,15 +473,15 @@ namespace EvreNia.Cloud
 
                         // Access the JObject properties and values as needed
                         totalcapacity = jsonObject.SelectToken("models.full").Value<int>("quantity");
-                        now = jsonObject.SelectToken("models.full").Value<int>("used");
+                        used = jsonObject.SelectToken("models.full").Value<int>("used");
 
                     }
                 }
                 if (asset.Equals("docker_sqlserver"))
-                { totalcapacity = 10; now = 0; }
+                { totalcapacity = 10; used = 0; }
 
 
-                if (totalcapacity > now)
+                if (totalcapacity > used)
                 {
                     if (!asset.Equals("docker_sqlserver") && !asset.Equals("calrorel_ws_broker"))
                     {
@@ -509,9 +509,9 @@ namespace EvreNia.Cloud
                             if (feedback != Assets.RunningAsset.InstallFeedback.Success)
                                 return "";
 
-                            now++;
+                            used++;
 
-                            setRemainingSlotsFor(asset, "full", now);
+                            setRemainingSlotsFor(asset, "full", used);
 
 
                             return deploymentId.ToString();
@@ -574,16 +574,16 @@ namespace EvreNia.Cloud
             }
         }
 
-        private static void setRemainingSlotsFor(string assetID, string usedmodel, int newValue)
+        private static void setRemainingSlotsFor(string assetType, string usedmodel, int newValue)
         {
             if (usedmodel.ToLower().Equals("full"))
             {
               
-                SetONFirebase("accountsAssetModels/" + CurrentUserAccount.Replace("accounts/", "") + "/assets/" + assetID + "/models/full/used", newValue.ToString());
+                SetONFirebase("accountsAssetModels/" + CurrentUserAccount.Replace("accounts/", "") + "/assets/" + assetType + "/models/full/used", newValue.ToString());
             }
             else
             {
-                SetONFirebase("accountsAssetModels/" + CurrentUserAccount.Replace("accounts/", "") + "/assets/" + assetID + "/models/" + usedmodel + "/used", newValue.ToString());
+                SetONFirebase("accountsAssetModels/" + CurrentUserAccount.Replace("accounts/", "") + "/assets/" + assetType + "/models/" + usedmodel + "/used", newValue.ToString());
             }
           
 

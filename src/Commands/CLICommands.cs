@@ -43,7 +43,7 @@ namespace EvreNia.Commands
         [Option("-assetDefaultConfig|--assetDefaultConfig", CommandOptionType.SingleValue)]
         public string isAssetDefaultConfigGather { get; }
         [Option("-assetHelp|--assetHelp", CommandOptionType.SingleValue)]
-        public string isAssetFeedback { get; }
+        public string isAssetHelp { get; }
         [Option("-assetConfigSave|--assetConfigSave", CommandOptionType.SingleValue)]
         public string isAssetConfigSave { get; }
         [Option("-assetConfigLoad|--assetConfigLoad", CommandOptionType.SingleValue)]
@@ -240,16 +240,16 @@ namespace EvreNia.Commands
                 }
                 else if (isStart != null)
                 {
-                    string guid;
+                    string answer;
                     string methodName = "RunAsset";
                     string config = StationRuntime.GetConfig(isStart);
                     // An empty config means either no stored config exists or the id or name does
                     // not match any asset. Running is then not attempted.
                     if (config.Equals(""))
                     {
-                        guid = "Could not find asset config or asset to run id is wrong!";
-                        StationRuntime.SendCloudCommandResponse(guid, BaseTopic);
-                        Logger.LogActionAsync(Logger.Level.Warning, Logger.Outcome.Fail, methodName, guid, "AssetId= {AssetId}", isStart);
+                        answer = "Could not find asset config or asset to run id is wrong!";
+                        StationRuntime.SendCloudCommandResponse(answer, BaseTopic);
+                        Logger.LogActionAsync(Logger.Level.Warning, Logger.Outcome.Fail, methodName, answer, "AssetId= {AssetId}", isStart);
                     }
                     else
                     {
@@ -258,15 +258,15 @@ namespace EvreNia.Commands
                             // The id or name and its stored config are passed together. The
                             // runtime receives the config read just above.
                             StationRuntime.Assets.RunAsset(isStart, config, false);
-                            guid = $"Asset was successfully started";
-                            Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Success, methodName, guid, "Asset was successfully started");
+                            answer = $"Asset was successfully started";
+                            Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Success, methodName, answer, "Asset was successfully started");
                         }
                         catch (Exception e)
                         {
-                            guid = $"Failed to start the asset. Reason: " + e.Message;
-                            Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, methodName, guid, "Failed to start the asset. Reason: {Reason}", e.Message);
+                            answer = $"Failed to start the asset. Reason: " + e.Message;
+                            Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, methodName, answer, "Failed to start the asset. Reason: {Reason}", e.Message);
                         }
-                        StationRuntime.SendCloudCommandResponse(guid, BaseTopic);
+                        StationRuntime.SendCloudCommandResponse(answer, BaseTopic);
                     }
 
                 }
@@ -278,11 +278,11 @@ namespace EvreNia.Commands
                 //================================
                 //assets specific config commands
                 //================================
-                else if (isAssetFeedback != null)
+                else if (isAssetHelp != null)
                 {
                     // The asset reports its own help text, which is forwarded prefixed with
                     // "AssetHelp: ".
-                    string feedback = StationRuntime.Assets.RunCheckConfig(isAssetFeedback);
+                    string feedback = StationRuntime.Assets.RunGetHelp(isAssetHelp);
                     provideAssetHelp(feedback);
                 }
                 else if (isAssetConfigSave != null)
@@ -300,7 +300,7 @@ namespace EvreNia.Commands
                 {
                     // The default config is fetched from the asset itself and then stored,
                     // replacing the current config.
-                    string newDefaultConfig = StationRuntime.Assets.RunDefaultHelp(isAssetDefaultConfigGather);
+                    string newDefaultConfig = StationRuntime.Assets.RunDefaultConfig(isAssetDefaultConfigGather);
                     var feedback = StationRuntime.StoreConfig(isAssetDefaultConfigGather, newDefaultConfig);
                     ProvideAssetConfig(feedback, isAssetDefaultConfigGather);
                 }
