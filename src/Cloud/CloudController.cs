@@ -5,10 +5,8 @@ using Firebase.Storage;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Net;
-using System.Runtime.InteropServices.JavaScript;
 using System;
 using Serilog;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using System.Net.Http.Headers;
 using CalrorelAPI;
 

@@ -1,4 +1,3 @@
-using EvreNia.Commands;
 using McMaster.Extensions.CommandLineUtils;
 
 namespace EvreNia.Commands
